@@ -9,7 +9,6 @@
 #include <string.h>
 #include <sys/socket.h>
 #include <sys/un.h>
-#include <unistd.h>
 
 typedef int (*EnumProc)(Window h, intptr_t l);
 typedef struct { int L, T, R, B; } RECT;
