@@ -7,6 +7,7 @@ pass=0 fail=0 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; rm -rf "$logs"' EXIT
 check() { if eval "$2"; then echo "ok   $1"; pass=$((pass + 1)); else echo "FAIL $1"; fail=$((fail + 1)); fi; }
 exposes() { grep -c 'Expose event' "$logs/$1"; }
+window() { sed -n 's/^Outer window is \(0x[0-9a-f]*\).*/\1/p' "$logs/$1"; }
 # Waits up to 5 s for the Expose count of $1 to pass $2.
 rises() { for _ in $(seq 50); do [ "$(exposes "$1")" -gt "$2" ] && return 0; sleep 0.1; done; return 1; }
 
@@ -17,16 +18,18 @@ check "while the first keeps running" "kill -0 $mg"
 sleep $((12 - (SECONDS - start)))
 check "no game after 12 s: still running" "kill -0 $mg"
 
-stubs/game "$title 2" > "$logs/decoy" & pids+=($!)
+# The decoy is moved aside, so neither window hides the other's redraws.
+stubs/game "$title 2" > "$logs/decoy" & pids+=($!); rises decoy 0
+xdotool windowmove "$(window decoy)" 300 0
 stubs/game "  $title  " > "$logs/game" & pids+=($!); game=$!
-rises decoy 0; rises game 0; sleep 0.2
+rises game 0; sleep 0.2
 decoy=$(exposes decoy) n=$(exposes game)
 check "the padded game is redrawn once it settles" "rises game $n"
 sleep 0.3; n=$(exposes game); sleep 1
 check "no further redraw while it stays still" "[ $(exposes game) -eq $n ]"
 check "the decoy is not redrawn" "[ $(exposes decoy) -eq $decoy ]"
 
-id=$(sed -n 's/^Outer window is \(0x[0-9a-f]*\).*/\1/p' "$logs/game")
+id=$(window game)
 n=$(exposes game); xdotool windowmove "$id" 50 60; sleep 0.1
 check "no redraw right after a move" "[ $(exposes game) -eq $n ]"
 check "a redraw once it rests" "rises game $n"
